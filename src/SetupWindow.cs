@@ -9,6 +9,8 @@ using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 using Microsoft.Win32;
 using WinForms = System.Windows.Forms;
+using S = CalraTor.AppConfig;
+using W = CalraTor.UiFactory;
 
 namespace CalraTor {
   // basit, modern kurulum penceresi. ağır iş iş parçacığında; ilerleme dolgu barı ve yüzdeyle gösterilir.
@@ -35,7 +37,7 @@ namespace CalraTor {
       Title = "Symemex Kurulum";
       Width = 640; Height = 460; ResizeMode = ResizeMode.CanMinimize;
       WindowStartupLocation = WindowStartupLocation.CenterScreen;
-      Background = S.B(S.Bg);
+      Background = S.CreateBrush(S.BackgroundColor);
       FontFamily = new FontFamily("Segoe UI");
       // The icon is optional; a missing or unreadable resource leaves the default icon.
       try { BitmapImage ico = W.Res("Symemex.icon.ico"); if (ico != null) Icon = ico; } catch { }
@@ -46,12 +48,12 @@ namespace CalraTor {
       root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(72) });
 
       // üst şerit + logo
-      var top = new Grid { Background = S.B(S.Panel) };
-      top.Effect = new DropShadowEffect { Color = S.C("#0F1E46"), BlurRadius = 12, ShadowDepth = 1, Opacity = 0.10, Direction = 270 };
+      var top = new Grid { Background = S.CreateBrush(S.Panel) };
+      top.Effect = new DropShadowEffect { Color = S.ParseColor("#0F1E46"), BlurRadius = 12, ShadowDepth = 1, Opacity = 0.10, Direction = 270 };
       BitmapImage logo = W.Res("Symemex.logo.png");
       var lp = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(28, 0, 28, 0) };
       if (logo != null) lp.Children.Add(new Image { Source = logo, Height = 34, Margin = new Thickness(0, 0, 14, 0) });
-      lp.Children.Add(new TextBlock { Text = "Kurulum", FontSize = 20, FontWeight = FontWeights.SemiBold, Foreground = S.B(S.Ink), VerticalAlignment = VerticalAlignment.Center });
+      lp.Children.Add(new TextBlock { Text = "Kurulum", FontSize = 20, FontWeight = FontWeights.SemiBold, Foreground = S.CreateBrush(S.InkColor), VerticalAlignment = VerticalAlignment.Center });
       top.Children.Add(lp);
       _step.HorizontalAlignment = HorizontalAlignment.Right; _step.VerticalAlignment = VerticalAlignment.Center; _step.Margin = new Thickness(0, 0, 28, 0);
       top.Children.Add(_step);
@@ -59,10 +61,10 @@ namespace CalraTor {
 
       // kart
       var card = new Border {
-        Background = S.B(S.Panel), CornerRadius = new CornerRadius(12), Margin = new Thickness(24, 20, 24, 0),
+        Background = S.CreateBrush(S.Panel), CornerRadius = new CornerRadius(12), Margin = new Thickness(24, 20, 24, 0),
         Padding = new Thickness(26, 22, 26, 22), Child = _body
       };
-      card.Effect = new DropShadowEffect { Color = S.C("#0F1E46"), BlurRadius = 18, ShadowDepth = 2, Opacity = 0.10, Direction = 270 };
+      card.Effect = new DropShadowEffect { Color = S.ParseColor("#0F1E46"), BlurRadius = 18, ShadowDepth = 2, Opacity = 0.10, Direction = 270 };
       Grid.SetRow(card, 1); root.Children.Add(card);
 
       _buttons.Margin = new Thickness(24, 0, 24, 0); _buttons.VerticalAlignment = VerticalAlignment.Center;
@@ -102,7 +104,7 @@ namespace CalraTor {
     void ShowWelcome() {
       _step.Text = "Adım 1 / 3";
       var p = new StackPanel();
-      p.Children.Add(W.Txt("Symemex'a hoş geldin", 22, S.Ink, FontWeights.SemiBold));
+      p.Children.Add(W.Txt("Symemex'a hoş geldin", 22, S.InkColor, FontWeights.SemiBold));
       var a = W.Txt("Bu program oyunun güncel sürümünü bilgisayarına indirir ve kurar. Kurulumdan sonra oyunu Calrator'ı ile açarsın; yeni güncellemeler launcher üzerinden otomatik gelir.", 14, S.Sub, FontWeights.Normal);
       a.Margin = new Thickness(0, 12, 0, 0); a.LineHeight = 21; p.Children.Add(a);
       var b = W.Txt("Symemex kâr amacı gütmeyen bir hayran projesidir. Kurulum için internet bağlantısı ve yaklaşık 1,5 GB boş alan gerekir.", 14, S.Sub, FontWeights.Normal);
@@ -114,14 +116,14 @@ namespace CalraTor {
     void ShowFolder() {
       _step.Text = "Adım 2 / 3";
       var p = new StackPanel();
-      p.Children.Add(W.Txt("Kurulum klasörü", 20, S.Ink, FontWeights.SemiBold));
+      p.Children.Add(W.Txt("Kurulum klasörü", 20, S.InkColor, FontWeights.SemiBold));
 
       var grid = new Grid { Margin = new Thickness(0, 14, 0, 0) };
       grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
       grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-      _dirBox = new TextBox { Text = _dir, Height = 40, FontSize = 14, VerticalContentAlignment = VerticalAlignment.Center, Padding = new Thickness(10, 0, 10, 0), Background = S.B(S.C("#F5F8FE")), BorderThickness = new Thickness(0), Foreground = S.B(S.Ink) };
+      _dirBox = new TextBox { Text = _dir, Height = 40, FontSize = 14, VerticalContentAlignment = VerticalAlignment.Center, Padding = new Thickness(10, 0, 10, 0), Background = S.CreateBrush(S.ParseColor("#F5F8FE")), BorderThickness = new Thickness(0), Foreground = S.CreateBrush(S.InkColor) };
       _dirBox.TextChanged += delegate { _dir = _dirBox.Text.Trim(); RefreshFolder(); };
-      grid.Children.Add(new Border { CornerRadius = new CornerRadius(8), Background = S.B(S.C("#F5F8FE")), Child = _dirBox, Effect = null, ClipToBounds = true });
+      grid.Children.Add(new Border { CornerRadius = new CornerRadius(8), Background = S.CreateBrush(S.ParseColor("#F5F8FE")), Child = _dirBox, Effect = null, ClipToBounds = true });
       var browse = W.Btn("Gözat…", false, delegate { Browse(); });
       browse.Margin = new Thickness(10, 0, 0, 0); browse.MinWidth = 100;
       Grid.SetColumn(browse, 1); grid.Children.Add(browse);
@@ -196,10 +198,10 @@ namespace CalraTor {
       if (haz == null && _m == null && _mErr != null) haz = _mErr;
       if (haz != null) {
         _folderInfo.Text = haz + (free >= 0 && _m != null ? "   Boş alan: " + Updater.FmtSize(free) + ", gereken: " + need : "");
-        _folderInfo.Foreground = S.B(S.Bad);
+        _folderInfo.Foreground = S.CreateBrush(S.BadColor);
       } else {
         _folderInfo.Text = "Gereken alan: " + need + "   ·   Boş alan: " + (free >= 0 ? Updater.FmtSize(free) : "?") + (_m != null ? "   ·   Sürüm: v" + _m.Version : "");
-        _folderInfo.Foreground = S.B(S.Sub);
+        _folderInfo.Foreground = S.CreateBrush(S.Sub);
       }
       _install.IsEnabled = haz == null && _m != null;
     }
@@ -211,7 +213,7 @@ namespace CalraTor {
       if (_m == null || FolderError() != null) return;
       string dir;
       try { dir = Path.GetFullPath(_dir); Directory.CreateDirectory(dir); }
-      catch (Exception ex) { _folderInfo.Text = "Klasör oluşturulamadı: " + ex.Message; _folderInfo.Foreground = S.B(S.Bad); return; }
+      catch (Exception ex) { _folderInfo.Text = "Klasör oluşturulamadı: " + ex.Message; _folderInfo.Foreground = S.CreateBrush(S.BadColor); return; }
       // From here on _dir holds the normalized full path, which ShowDone displays and launches
       // from.
       _dir = dir;
@@ -221,12 +223,12 @@ namespace CalraTor {
 
       _step.Text = "Adım 3 / 3";
       var p = new StackPanel();
-      p.Children.Add(W.Txt("Kuruluyor", 20, S.Ink, FontWeights.SemiBold));
-      _pText = W.Txt("Hazırlanıyor…", 14, S.Ink, FontWeights.Normal); _pText.Margin = new Thickness(0, 18, 0, 0); p.Children.Add(_pText);
+      p.Children.Add(W.Txt("Kuruluyor", 20, S.InkColor, FontWeights.SemiBold));
+      _pText = W.Txt("Hazırlanıyor…", 14, S.InkColor, FontWeights.Normal); _pText.Margin = new Thickness(0, 18, 0, 0); p.Children.Add(_pText);
 
       _pTrack = new Grid { Height = 10, Margin = new Thickness(0, 12, 0, 0) };
-      _pTrack.Children.Add(new Border { CornerRadius = new CornerRadius(5), Background = S.B(S.Track) });
-      _pFill = new Border { CornerRadius = new CornerRadius(5), Background = S.B(S.Acc), HorizontalAlignment = HorizontalAlignment.Left, Width = 0 };
+      _pTrack.Children.Add(new Border { CornerRadius = new CornerRadius(5), Background = S.CreateBrush(S.Track) });
+      _pFill = new Border { CornerRadius = new CornerRadius(5), Background = S.CreateBrush(S.AccentColor), HorizontalAlignment = HorizontalAlignment.Left, Width = 0 };
       _pTrack.Children.Add(_pFill);
       p.Children.Add(_pTrack);
 
@@ -294,7 +296,7 @@ namespace CalraTor {
         try {
           Directory.CreateDirectory(S.MenuDir());
           S.Shortcut(Path.Combine(S.MenuDir(), "Symemex.lnk"), exe, dir, "Symemex");
-          S.Shortcut(Path.Combine(S.MenuDir(), "Symemex'u kaldır.lnk"), unExe, dir, "Symemex'u kaldır");
+          S.Shortcut(Path.Combine(S.MenuDir(), "Symemex'u kaldır.lnk"), unExe, dir, "Symemex'u kaldır", "--uninstall");
         } catch { }
       }
       try {
@@ -322,7 +324,7 @@ namespace CalraTor {
 
     void ShowDone() {
       var p = new StackPanel();
-      p.Children.Add(W.Txt("Kurulum tamamlandı", 22, S.Ink, FontWeights.SemiBold));
+      p.Children.Add(W.Txt("Kurulum tamamlandı", 22, S.InkColor, FontWeights.SemiBold));
       var t = W.Txt("Symemex " + _dir + " klasörüne kuruldu (v" + _m.Version + "). Oyunu launcher'dan hesabınla giriş yaparak başlatabilirsin.", 14, S.Sub, FontWeights.Normal);
       t.Margin = new Thickness(0, 12, 0, 0); t.LineHeight = 21; p.Children.Add(t);
       _cRun = W.Check("Symemex'u şimdi aç", true); _cRun.Margin = new Thickness(0, 18, 0, 0); p.Children.Add(_cRun);
@@ -342,7 +344,7 @@ namespace CalraTor {
 
     void ShowFailed(string err) {
       var p = new StackPanel();
-      p.Children.Add(W.Txt("Kurulum tamamlanamadı", 22, S.Bad, FontWeights.SemiBold));
+      p.Children.Add(W.Txt("Kurulum tamamlanamadı", 22, S.BadColor, FontWeights.SemiBold));
       var t = W.Txt((err ?? "Bilinmeyen hata.") + "\n\nİnen dosyalar saklandı; Tekrar dene dediğinde kaldığı yerden devam eder.", 14, S.Sub, FontWeights.Normal);
       t.Margin = new Thickness(0, 12, 0, 0); t.LineHeight = 21; p.Children.Add(t);
       _body.Content = p;

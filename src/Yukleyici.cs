@@ -101,7 +101,7 @@ namespace CalraTor
             catch { return -1; }
         }
 
-        public static void Shortcut(string lnk, string target, string workDir, string desc)
+        public static void Shortcut(string lnk, string target, string workDir, string desc, string args = null)
         {
             try
             {
@@ -114,6 +114,7 @@ namespace CalraTor
                 st.InvokeMember("TargetPath", BindingFlags.SetProperty, null, sc, new object[] { target });
                 st.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, sc, new object[] { workDir });
                 st.InvokeMember("Description", BindingFlags.SetProperty, null, sc, new object[] { desc });
+                if (args != null) st.InvokeMember("Arguments", BindingFlags.SetProperty, null, sc, new object[] { args });
                 // ",0" selects the first icon embedded in the target file.
                 st.InvokeMember("IconLocation", BindingFlags.SetProperty, null, sc, new object[] { target + ",0" });
                 st.InvokeMember("Save", BindingFlags.InvokeMethod, null, sc, null);
