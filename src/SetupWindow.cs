@@ -213,7 +213,8 @@ namespace CalraTor {
       if (_m == null || FolderError() != null) return;
       string dir;
       try { dir = Path.GetFullPath(_dir); Directory.CreateDirectory(dir); }
-      catch (Exception ex) { _folderInfo.Text = "Klasör oluşturulamadı: " + ex.Message; _folderInfo.Foreground = S.CreateBrush(S.BadColor); return; }
+      // On retry the folder page is gone, so the error goes to the failure page instead.
+      catch (Exception ex) { if (_body.Content != _folderInfo.Parent) { ShowFailed("Klasör oluşturulamadı: " + ex.Message); return; } _folderInfo.Text = "Klasör oluşturulamadı: " + ex.Message; _folderInfo.Foreground = S.CreateBrush(S.BadColor); return; }
       // From here on _dir holds the normalized full path, which ShowDone displays and launches
       // from.
       _dir = dir;

@@ -177,9 +177,10 @@ namespace CalraTor
 
         public static System.Windows.Media.Imaging.BitmapImage Res(string name)
         {
+            Stream s = null;
             try
             {
-                var s = Assembly.GetExecutingAssembly().GetManifestResourceStream(name);
+                s = Assembly.GetExecutingAssembly().GetManifestResourceStream(name);
                 if (s == null) return null;
                 var b = new System.Windows.Media.Imaging.BitmapImage();
                 b.BeginInit(); b.StreamSource = s;
@@ -191,6 +192,7 @@ namespace CalraTor
                 return b;
             }
             catch { return null; }
+            finally { if (s != null) s.Dispose(); }
         }
     }
 }
