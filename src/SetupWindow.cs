@@ -9,15 +9,13 @@ using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 using Microsoft.Win32;
 using WinForms = System.Windows.Forms;
-using S = CalraTor.AppConfig;
-using W = CalraTor.UiFactory;
 
 namespace CalraTor {
   // basit, modern kurulum penceresi. ağır iş iş parçacığında; ilerleme dolgu barı ve yüzdeyle gösterilir.
   internal class SetupWindow : Window {
     readonly ContentControl _body = new ContentControl();
     readonly StackPanel _buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-    readonly TextBlock _step = W.Txt("", 12.5, S.Sub, FontWeights.SemiBold);
+    readonly TextBlock _step = UiFactory.Txt("", 12.5, AppConfig.Sub, FontWeights.SemiBold);
 
     string _dir;
     UManifest _m;
@@ -37,10 +35,10 @@ namespace CalraTor {
       Title = "Symemex Kurulum";
       Width = 640; Height = 460; ResizeMode = ResizeMode.CanMinimize;
       WindowStartupLocation = WindowStartupLocation.CenterScreen;
-      Background = S.CreateBrush(S.BackgroundColor);
+      Background = AppConfig.CreateBrush(AppConfig.BackgroundColor);
       FontFamily = new FontFamily("Segoe UI");
       // The icon is optional; a missing or unreadable resource leaves the default icon.
-      try { BitmapImage ico = W.Res("Symemex.icon.ico"); if (ico != null) Icon = ico; } catch { }
+      try { BitmapImage ico = UiFactory.Res("Symemex.icon.ico"); if (ico != null) Icon = ico; } catch { }
 
       var root = new Grid();
       root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(76) });
@@ -48,12 +46,12 @@ namespace CalraTor {
       root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(72) });
 
       // üst şerit + logo
-      var top = new Grid { Background = S.CreateBrush(S.Panel) };
-      top.Effect = new DropShadowEffect { Color = S.ParseColor("#0F1E46"), BlurRadius = 12, ShadowDepth = 1, Opacity = 0.10, Direction = 270 };
-      BitmapImage logo = W.Res("Symemex.logo.png");
+      var top = new Grid { Background = AppConfig.CreateBrush(AppConfig.Panel) };
+      top.Effect = new DropShadowEffect { Color = AppConfig.ParseColor("#0F1E46"), BlurRadius = 12, ShadowDepth = 1, Opacity = 0.10, Direction = 270 };
+      BitmapImage logo = UiFactory.Res("Symemex.logo.png");
       var lp = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(28, 0, 28, 0) };
       if (logo != null) lp.Children.Add(new Image { Source = logo, Height = 34, Margin = new Thickness(0, 0, 14, 0) });
-      lp.Children.Add(new TextBlock { Text = "Kurulum", FontSize = 20, FontWeight = FontWeights.SemiBold, Foreground = S.CreateBrush(S.InkColor), VerticalAlignment = VerticalAlignment.Center });
+      lp.Children.Add(new TextBlock { Text = "Kurulum", FontSize = 20, FontWeight = FontWeights.SemiBold, Foreground = AppConfig.CreateBrush(AppConfig.InkColor), VerticalAlignment = VerticalAlignment.Center });
       top.Children.Add(lp);
       _step.HorizontalAlignment = HorizontalAlignment.Right; _step.VerticalAlignment = VerticalAlignment.Center; _step.Margin = new Thickness(0, 0, 28, 0);
       top.Children.Add(_step);
@@ -61,10 +59,10 @@ namespace CalraTor {
 
       // kart
       var card = new Border {
-        Background = S.CreateBrush(S.Panel), CornerRadius = new CornerRadius(12), Margin = new Thickness(24, 20, 24, 0),
+        Background = AppConfig.CreateBrush(AppConfig.Panel), CornerRadius = new CornerRadius(12), Margin = new Thickness(24, 20, 24, 0),
         Padding = new Thickness(26, 22, 26, 22), Child = _body
       };
-      card.Effect = new DropShadowEffect { Color = S.ParseColor("#0F1E46"), BlurRadius = 18, ShadowDepth = 2, Opacity = 0.10, Direction = 270 };
+      card.Effect = new DropShadowEffect { Color = AppConfig.ParseColor("#0F1E46"), BlurRadius = 18, ShadowDepth = 2, Opacity = 0.10, Direction = 270 };
       Grid.SetRow(card, 1); root.Children.Add(card);
 
       _buttons.Margin = new Thickness(24, 0, 24, 0); _buttons.VerticalAlignment = VerticalAlignment.Center;
@@ -73,7 +71,7 @@ namespace CalraTor {
       Content = root;
       // Defaults to the previous install location when one is known, so a reinstall targets the
       // same folder.
-      _dir = S.PreviousDir() ?? @"C:\Symemex";
+      _dir = AppConfig.PreviousDir() ?? @"C:\Symemex";
 
       Closing += delegate(object s, System.ComponentModel.CancelEventArgs e) {
         // Asks only while an install is running. Any answer other than Yes cancels the close.
@@ -82,7 +80,7 @@ namespace CalraTor {
 
       // paketin boyutu klasör denetimi için gerekli: pencere hemen açılır, bilgi arkadan okunur
       new Thread(delegate() {
-        string err; UManifest m = Updater.Fetch(S.Site() + "/launcher/manifest.json", out err);
+        string err; UManifest m = Updater.Fetch(AppConfig.Site() + "/launcher/manifest.json", out err);
         // A manifest with no build number or no files counts as "not published yet". It is dropped
         // so the Install button stays disabled and the user sees why.
         if (m != null && (m.Build <= 0 || m.Files.Count == 0)) { m = null; err = "Oyun dosyaları henüz yayınlanmadı. Biraz sonra kurulumu tekrar aç."; }
@@ -104,40 +102,40 @@ namespace CalraTor {
     void ShowWelcome() {
       _step.Text = "Adım 1 / 3";
       var p = new StackPanel();
-      p.Children.Add(W.Txt("Symemex'a hoş geldin", 22, S.InkColor, FontWeights.SemiBold));
-      var a = W.Txt("Bu program oyunun güncel sürümünü bilgisayarına indirir ve kurar. Kurulumdan sonra oyunu Calrator'ı ile açarsın; yeni güncellemeler launcher üzerinden otomatik gelir.", 14, S.Sub, FontWeights.Normal);
+      p.Children.Add(UiFactory.Txt("Symemex'a hoş geldin", 22, AppConfig.InkColor, FontWeights.SemiBold));
+      var a = UiFactory.Txt("Bu program oyunun güncel sürümünü bilgisayarına indirir ve kurar. Kurulumdan sonra oyunu Calrator'ı ile açarsın; yeni güncellemeler launcher üzerinden otomatik gelir.", 14, AppConfig.Sub, FontWeights.Normal);
       a.Margin = new Thickness(0, 12, 0, 0); a.LineHeight = 21; p.Children.Add(a);
-      var b = W.Txt("Symemex kâr amacı gütmeyen bir hayran projesidir. Kurulum için internet bağlantısı ve yaklaşık 1,5 GB boş alan gerekir.", 14, S.Sub, FontWeights.Normal);
+      var b = UiFactory.Txt("Symemex kâr amacı gütmeyen bir hayran projesidir. Kurulum için internet bağlantısı ve yaklaşık 1,5 GB boş alan gerekir.", 14, AppConfig.Sub, FontWeights.Normal);
       b.Margin = new Thickness(0, 12, 0, 0); b.LineHeight = 21; p.Children.Add(b);
       _body.Content = p;
-      SetButtons(W.Btn("Vazgeç", false, delegate { Close(); }), W.Btn("Devam", true, delegate { ShowFolder(); }));
+      SetButtons(UiFactory.Btn("Vazgeç", false, delegate { Close(); }), UiFactory.Btn("Devam", true, delegate { ShowFolder(); }));
     }
 
     void ShowFolder() {
       _step.Text = "Adım 2 / 3";
       var p = new StackPanel();
-      p.Children.Add(W.Txt("Kurulum klasörü", 20, S.InkColor, FontWeights.SemiBold));
+      p.Children.Add(UiFactory.Txt("Kurulum klasörü", 20, AppConfig.InkColor, FontWeights.SemiBold));
 
       var grid = new Grid { Margin = new Thickness(0, 14, 0, 0) };
       grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
       grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-      _dirBox = new TextBox { Text = _dir, Height = 40, FontSize = 14, VerticalContentAlignment = VerticalAlignment.Center, Padding = new Thickness(10, 0, 10, 0), Background = S.CreateBrush(S.ParseColor("#F5F8FE")), BorderThickness = new Thickness(0), Foreground = S.CreateBrush(S.InkColor) };
+      _dirBox = new TextBox { Text = _dir, Height = 40, FontSize = 14, VerticalContentAlignment = VerticalAlignment.Center, Padding = new Thickness(10, 0, 10, 0), Background = AppConfig.CreateBrush(AppConfig.ParseColor("#F5F8FE")), BorderThickness = new Thickness(0), Foreground = AppConfig.CreateBrush(AppConfig.InkColor) };
       _dirBox.TextChanged += delegate { _dir = _dirBox.Text.Trim(); RefreshFolder(); };
-      grid.Children.Add(new Border { CornerRadius = new CornerRadius(8), Background = S.CreateBrush(S.ParseColor("#F5F8FE")), Child = _dirBox, Effect = null, ClipToBounds = true });
-      var browse = W.Btn("Gözat…", false, delegate { Browse(); });
+      grid.Children.Add(new Border { CornerRadius = new CornerRadius(8), Background = AppConfig.CreateBrush(AppConfig.ParseColor("#F5F8FE")), Child = _dirBox, Effect = null, ClipToBounds = true });
+      var browse = UiFactory.Btn("Gözat…", false, delegate { Browse(); });
       browse.Margin = new Thickness(10, 0, 0, 0); browse.MinWidth = 100;
       Grid.SetColumn(browse, 1); grid.Children.Add(browse);
       p.Children.Add(grid);
 
-      _folderInfo = W.Txt("", 13, S.Sub, FontWeights.Normal); _folderInfo.Margin = new Thickness(0, 10, 0, 0); p.Children.Add(_folderInfo);
+      _folderInfo = UiFactory.Txt("", 13, AppConfig.Sub, FontWeights.Normal); _folderInfo.Margin = new Thickness(0, 10, 0, 0); p.Children.Add(_folderInfo);
 
-      _cDesk = W.Check("Masaüstüne kısayol oluştur", true); _cDesk.Margin = new Thickness(0, 18, 0, 0);
-      _cMenu = W.Check("Başlat menüsüne ekle", true);
+      _cDesk = UiFactory.Check("Masaüstüne kısayol oluştur", true); _cDesk.Margin = new Thickness(0, 18, 0, 0);
+      _cMenu = UiFactory.Check("Başlat menüsüne ekle", true);
       p.Children.Add(_cDesk); p.Children.Add(_cMenu);
 
       _body.Content = p;
-      _install = W.Btn("Kur", true, delegate { StartInstall(); });
-      SetButtons(W.Btn("Geri", false, delegate { ShowWelcome(); }), _install);
+      _install = UiFactory.Btn("Kur", true, delegate { StartInstall(); });
+      SetButtons(UiFactory.Btn("Geri", false, delegate { ShowWelcome(); }), _install);
       RefreshFolder();
     }
 
@@ -189,7 +187,7 @@ namespace CalraTor {
       // Can be called from the manifest callback before the folder page has built these controls.
       if (_folderInfo == null || _install == null) return;
       string haz = FolderError();
-      long free = haz == null ? S.FreeSpace(_dir) : -1;
+      long free = haz == null ? AppConfig.FreeSpace(_dir) : -1;
       string need = _m != null ? Updater.FmtSize(_m.Size) : (_mErr != null ? "?" : "hesaplanıyor…");
       // Keeps 200 MB of headroom over the package size. For example, a 1.5 GB package needs about
       // 1.7 GB free. A free value of -1 means the space could not be read, and then this check is
@@ -198,10 +196,10 @@ namespace CalraTor {
       if (haz == null && _m == null && _mErr != null) haz = _mErr;
       if (haz != null) {
         _folderInfo.Text = haz + (free >= 0 && _m != null ? "   Boş alan: " + Updater.FmtSize(free) + ", gereken: " + need : "");
-        _folderInfo.Foreground = S.CreateBrush(S.BadColor);
+        _folderInfo.Foreground = AppConfig.CreateBrush(AppConfig.BadColor);
       } else {
         _folderInfo.Text = "Gereken alan: " + need + "   ·   Boş alan: " + (free >= 0 ? Updater.FmtSize(free) : "?") + (_m != null ? "   ·   Sürüm: v" + _m.Version : "");
-        _folderInfo.Foreground = S.CreateBrush(S.Sub);
+        _folderInfo.Foreground = AppConfig.CreateBrush(AppConfig.Sub);
       }
       _install.IsEnabled = haz == null && _m != null;
     }
@@ -214,7 +212,7 @@ namespace CalraTor {
       string dir;
       try { dir = Path.GetFullPath(_dir); Directory.CreateDirectory(dir); }
       // On retry the folder page is gone, so the error goes to the failure page instead.
-      catch (Exception ex) { if (_body.Content != _folderInfo.Parent) { ShowFailed("Klasör oluşturulamadı: " + ex.Message); return; } _folderInfo.Text = "Klasör oluşturulamadı: " + ex.Message; _folderInfo.Foreground = S.CreateBrush(S.BadColor); return; }
+      catch (Exception ex) { if (_body.Content != _folderInfo.Parent) { ShowFailed("Klasör oluşturulamadı: " + ex.Message); return; } _folderInfo.Text = "Klasör oluşturulamadı: " + ex.Message; _folderInfo.Foreground = AppConfig.CreateBrush(AppConfig.BadColor); return; }
       // From here on _dir holds the normalized full path, which ShowDone displays and launches
       // from.
       _dir = dir;
@@ -224,27 +222,27 @@ namespace CalraTor {
 
       _step.Text = "Adım 3 / 3";
       var p = new StackPanel();
-      p.Children.Add(W.Txt("Kuruluyor", 20, S.InkColor, FontWeights.SemiBold));
-      _pText = W.Txt("Hazırlanıyor…", 14, S.InkColor, FontWeights.Normal); _pText.Margin = new Thickness(0, 18, 0, 0); p.Children.Add(_pText);
+      p.Children.Add(UiFactory.Txt("Kuruluyor", 20, AppConfig.InkColor, FontWeights.SemiBold));
+      _pText = UiFactory.Txt("Hazırlanıyor…", 14, AppConfig.InkColor, FontWeights.Normal); _pText.Margin = new Thickness(0, 18, 0, 0); p.Children.Add(_pText);
 
       _pTrack = new Grid { Height = 10, Margin = new Thickness(0, 12, 0, 0) };
-      _pTrack.Children.Add(new Border { CornerRadius = new CornerRadius(5), Background = S.CreateBrush(S.Track) });
-      _pFill = new Border { CornerRadius = new CornerRadius(5), Background = S.CreateBrush(S.AccentColor), HorizontalAlignment = HorizontalAlignment.Left, Width = 0 };
+      _pTrack.Children.Add(new Border { CornerRadius = new CornerRadius(5), Background = AppConfig.CreateBrush(AppConfig.Track) });
+      _pFill = new Border { CornerRadius = new CornerRadius(5), Background = AppConfig.CreateBrush(AppConfig.AccentColor), HorizontalAlignment = HorizontalAlignment.Left, Width = 0 };
       _pTrack.Children.Add(_pFill);
       p.Children.Add(_pTrack);
 
       var pq = new Grid { Margin = new Thickness(0, 8, 0, 0) };
-      _pSub = W.Txt("", 12.5, S.Sub, FontWeights.Normal); _pSub.TextTrimming = TextTrimming.CharacterEllipsis; _pSub.TextWrapping = TextWrapping.NoWrap;
+      _pSub = UiFactory.Txt("", 12.5, AppConfig.Sub, FontWeights.Normal); _pSub.TextTrimming = TextTrimming.CharacterEllipsis; _pSub.TextWrapping = TextWrapping.NoWrap;
       _pSub.Margin = new Thickness(0, 0, 60, 0);
-      _pPct = W.Txt("0%", 12.5, S.Sub, FontWeights.SemiBold); _pPct.HorizontalAlignment = HorizontalAlignment.Right;
+      _pPct = UiFactory.Txt("0%", 12.5, AppConfig.Sub, FontWeights.SemiBold); _pPct.HorizontalAlignment = HorizontalAlignment.Right;
       pq.Children.Add(_pSub); pq.Children.Add(_pPct);
       p.Children.Add(pq);
 
-      var note = W.Txt("İndirme yarıda kalırsa kurulumu tekrar aç; kaldığı yerden devam eder.", 12.5, S.Sub, FontWeights.Normal);
+      var note = UiFactory.Txt("İndirme yarıda kalırsa kurulumu tekrar aç; kaldığı yerden devam eder.", 12.5, AppConfig.Sub, FontWeights.Normal);
       note.Margin = new Thickness(0, 22, 0, 0); p.Children.Add(note);
       _body.Content = p;
 
-      var cancel = W.Btn("Vazgeç", false, delegate { Close(); });
+      var cancel = UiFactory.Btn("Vazgeç", false, delegate { Close(); });
       SetButtons(cancel);
 
       // The worker gets its own reference, so it uses the manifest that was current when the
@@ -290,14 +288,14 @@ namespace CalraTor {
       // Copies the running program in as the uninstaller, unless it is already running from that
       // file, since copying a file onto itself would fail. Any error is ignored.
       try { string src = Assembly.GetExecutingAssembly().Location; if (!string.Equals(Path.GetFullPath(src), Path.GetFullPath(unExe), StringComparison.OrdinalIgnoreCase)) File.Copy(src, unExe, true); } catch { }
-      if (desk) S.Shortcut(S.DesktopLnk(), exe, dir, "Symemex");
+      if (desk) AppConfig.Shortcut(AppConfig.DesktopLnk(), exe, dir, "Symemex");
       if (menu) {
         // Start menu failures are swallowed so a shortcut problem doesn't fail an install that
         // already succeeded.
         try {
-          Directory.CreateDirectory(S.MenuDir());
-          S.Shortcut(Path.Combine(S.MenuDir(), "Symemex.lnk"), exe, dir, "Symemex");
-          S.Shortcut(Path.Combine(S.MenuDir(), "Symemex'u kaldır.lnk"), unExe, dir, "Symemex'u kaldır", "--uninstall");
+          Directory.CreateDirectory(AppConfig.MenuDir());
+          AppConfig.Shortcut(Path.Combine(AppConfig.MenuDir(), "Symemex.lnk"), exe, dir, "Symemex");
+          AppConfig.Shortcut(Path.Combine(AppConfig.MenuDir(), "Symemex'u kaldır.lnk"), unExe, dir, "Symemex'u kaldır", "--uninstall");
         } catch { }
       }
       try {
@@ -312,7 +310,7 @@ namespace CalraTor {
           // The path is quoted so spaces in the install folder survive. The flag tells the copied
           // program to run as an uninstaller.
           k.SetValue("UninstallString", "\"" + unExe + "\" --uninstall");
-          k.SetValue("URLInfoAbout", S.Site());
+          k.SetValue("URLInfoAbout", AppConfig.Site());
           // EstimatedSize is in KB and stored as a DWORD, so it is clamped to int. For example,
           // 1.5 GB gives 1,572,864.
           k.SetValue("EstimatedSize", (int)Math.Min(int.MaxValue, m.Size / 1024), RegistryValueKind.DWord);
@@ -325,12 +323,12 @@ namespace CalraTor {
 
     void ShowDone() {
       var p = new StackPanel();
-      p.Children.Add(W.Txt("Kurulum tamamlandı", 22, S.InkColor, FontWeights.SemiBold));
-      var t = W.Txt("Symemex " + _dir + " klasörüne kuruldu (v" + _m.Version + "). Oyunu launcher'dan hesabınla giriş yaparak başlatabilirsin.", 14, S.Sub, FontWeights.Normal);
+      p.Children.Add(UiFactory.Txt("Kurulum tamamlandı", 22, AppConfig.InkColor, FontWeights.SemiBold));
+      var t = UiFactory.Txt("Symemex " + _dir + " klasörüne kuruldu (v" + _m.Version + "). Oyunu launcher'dan hesabınla giriş yaparak başlatabilirsin.", 14, AppConfig.Sub, FontWeights.Normal);
       t.Margin = new Thickness(0, 12, 0, 0); t.LineHeight = 21; p.Children.Add(t);
-      _cRun = W.Check("Symemex'u şimdi aç", true); _cRun.Margin = new Thickness(0, 18, 0, 0); p.Children.Add(_cRun);
+      _cRun = UiFactory.Check("Symemex'u şimdi aç", true); _cRun.Margin = new Thickness(0, 18, 0, 0); p.Children.Add(_cRun);
       _body.Content = p;
-      Button fin = W.Btn("Bitir", true, delegate {
+      Button fin = UiFactory.Btn("Bitir", true, delegate {
         bool run = (_cRun.IsChecked == true);
         if (run) {
           // Launched through the shell with the install folder as working directory. A launch
@@ -345,12 +343,12 @@ namespace CalraTor {
 
     void ShowFailed(string err) {
       var p = new StackPanel();
-      p.Children.Add(W.Txt("Kurulum tamamlanamadı", 22, S.BadColor, FontWeights.SemiBold));
-      var t = W.Txt((err ?? "Bilinmeyen hata.") + "\n\nİnen dosyalar saklandı; Tekrar dene dediğinde kaldığı yerden devam eder.", 14, S.Sub, FontWeights.Normal);
+      p.Children.Add(UiFactory.Txt("Kurulum tamamlanamadı", 22, AppConfig.BadColor, FontWeights.SemiBold));
+      var t = UiFactory.Txt((err ?? "Bilinmeyen hata.") + "\n\nİnen dosyalar saklandı; Tekrar dene dediğinde kaldığı yerden devam eder.", 14, AppConfig.Sub, FontWeights.Normal);
       t.Margin = new Thickness(0, 12, 0, 0); t.LineHeight = 21; p.Children.Add(t);
       _body.Content = p;
       // Retry rebuilds the progress page and runs the whole install again.
-      SetButtons(W.Btn("Kapat", false, delegate { Close(); }), W.Btn("Tekrar dene", true, delegate { StartInstall(); }));
+      SetButtons(UiFactory.Btn("Kapat", false, delegate { Close(); }), UiFactory.Btn("Tekrar dene", true, delegate { StartInstall(); }));
     }
   }
 }
