@@ -301,7 +301,7 @@ namespace CalraTor {
       try {
         // A per-user uninstall key under HKCU needs no administrator rights, matching the ban on
         // system folders.
-        using (RegistryKey k = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\Symemex")) {
+        using (RegistryKey k = Registry.CurrentUser.CreateSubKey(AppConfig.RegKey)) {
           k.SetValue("DisplayName", "Symemex");
           k.SetValue("DisplayVersion", m.Version ?? "");
           k.SetValue("Publisher", "Symemex");
