@@ -186,22 +186,22 @@ namespace CalraTor {
     void RefreshFolder() {
       // Can be called from the manifest callback before the folder page has built these controls.
       if (_folderInfo == null || _install == null) return;
-      string haz = FolderError();
-      long free = haz == null ? AppConfig.FreeSpace(_dir) : -1;
+      string err = FolderError();
+      long free = err == null ? AppConfig.FreeSpace(_dir) : -1;
       string need = _m != null ? Updater.FmtSize(_m.Size) : (_mErr != null ? "?" : "hesaplanıyor…");
       // Keeps 200 MB of headroom over the package size. For example, a 1.5 GB package needs about
       // 1.7 GB free. A free value of -1 means the space could not be read, and then this check is
       // skipped.
-      if (haz == null && _m != null && free >= 0 && free < _m.Size + 200L * 1024 * 1024) haz = "Yeterli boş alan yok.";
-      if (haz == null && _m == null && _mErr != null) haz = _mErr;
-      if (haz != null) {
-        _folderInfo.Text = haz + (free >= 0 && _m != null ? "   Boş alan: " + Updater.FmtSize(free) + ", gereken: " + need : "");
+      if (err == null && _m != null && free >= 0 && free < _m.Size + 200L * 1024 * 1024) err = "Yeterli boş alan yok.";
+      if (err == null && _m == null && _mErr != null) err = _mErr;
+      if (err != null) {
+        _folderInfo.Text = err + (free >= 0 && _m != null ? "   Boş alan: " + Updater.FmtSize(free) + ", gereken: " + need : "");
         _folderInfo.Foreground = AppConfig.CreateBrush(AppConfig.BadColor);
       } else {
         _folderInfo.Text = "Gereken alan: " + need + "   ·   Boş alan: " + (free >= 0 ? Updater.FmtSize(free) : "?") + (_m != null ? "   ·   Sürüm: v" + _m.Version : "");
         _folderInfo.Foreground = AppConfig.CreateBrush(AppConfig.Sub);
       }
-      _install.IsEnabled = haz == null && _m != null;
+      _install.IsEnabled = err == null && _m != null;
     }
 
     // ------------------------- kurulum -------------------------
