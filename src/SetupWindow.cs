@@ -121,7 +121,7 @@ namespace CalraTor {
       grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
       _dirBox = new TextBox { Text = _dir, Height = 40, FontSize = 14, VerticalContentAlignment = VerticalAlignment.Center, Padding = new Thickness(10, 0, 10, 0), Background = AppConfig.CreateBrush(AppConfig.ParseColor("#F5F8FE")), BorderThickness = new Thickness(0), Foreground = AppConfig.CreateBrush(AppConfig.InkColor) };
       _dirBox.TextChanged += delegate { _dir = _dirBox.Text.Trim(); RefreshFolder(); };
-      grid.Children.Add(new Border { CornerRadius = new CornerRadius(8), Background = AppConfig.CreateBrush(AppConfig.ParseColor("#F5F8FE")), Child = _dirBox, Effect = null, ClipToBounds = true });
+      grid.Children.Add(new Border { CornerRadius = new CornerRadius(8), Background = AppConfig.CreateBrush(AppConfig.ParseColor("#F5F8FE")), Child = _dirBox, ClipToBounds = true });
       var browse = UiFactory.Btn("Gözat…", false, delegate { Browse(); });
       browse.Margin = new Thickness(10, 0, 0, 0); browse.MinWidth = 100;
       Grid.SetColumn(browse, 1); grid.Children.Add(browse);
@@ -153,7 +153,7 @@ namespace CalraTor {
           if (!kurulu && Directory.Exists(sel) && Directory.GetFileSystemEntries(sel).Length > 0) sel = Path.Combine(sel, "Symemex");
         } catch { }
         // Setting the text raises TextChanged, which updates _dir and the folder info.
-        _dirBox.Text = sel; // Text_Changed -> RefreshFolder
+        _dirBox.Text = sel;
       }
     }
 
@@ -242,8 +242,7 @@ namespace CalraTor {
       note.Margin = new Thickness(0, 22, 0, 0); p.Children.Add(note);
       _body.Content = p;
 
-      var cancel = UiFactory.Btn("Vazgeç", false, delegate { Close(); });
-      SetButtons(cancel);
+      SetButtons(UiFactory.Btn("Vazgeç", false, delegate { Close(); }));
 
       // The worker gets its own reference, so it uses the manifest that was current when the
       // install started.
@@ -329,8 +328,7 @@ namespace CalraTor {
       _cRun = UiFactory.Check("Symemex'u şimdi aç", true); _cRun.Margin = new Thickness(0, 18, 0, 0); p.Children.Add(_cRun);
       _body.Content = p;
       Button fin = UiFactory.Btn("Bitir", true, delegate {
-        bool run = (_cRun.IsChecked == true);
-        if (run) {
+        if (_cRun.IsChecked == true) {
           // Launched through the shell with the install folder as working directory. A launch
           // failure is ignored and the window still closes.
           try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Path.Combine(_dir, "Symemex.exe")) { WorkingDirectory = _dir, UseShellExecute = true }); }
